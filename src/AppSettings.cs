@@ -10,7 +10,7 @@ namespace QuickLedger
     {
         // Tax does not apply to shipping charges unless explicitly configured.
         public bool TaxAppliesToShipping { get; set; } = false;
-        public DiscountMode DefaultDiscountMode { get; set; } = DiscountMode.Percent;
+        public DiscountMode DefaultDiscountMode { get; set; } = DiscountMode.Percentage;
         public bool PreventNegativeStock { get; set; }
 
         public string CompanyName { get; set; } = "Example Trading Company";

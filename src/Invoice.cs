@@ -22,7 +22,7 @@ namespace QuickLedger
         public List<DocumentLineItem> Lines { get; set; } = new();
 
         public decimal Subtotal { get; set; }
-        public DiscountMode InvoiceDiscountMode { get; set; } = DiscountMode.Percent;
+        public DiscountMode InvoiceDiscountMode { get; set; } = DiscountMode.Percentage;
         public decimal InvoiceDiscountValue { get; set; }
         public decimal InvoiceDiscountAmount { get; set; }
 
@@ -78,7 +78,7 @@ namespace QuickLedger
 
             if (settings.EnableDiscounts && InvoiceDiscountValue > 0)
             {
-                if (InvoiceDiscountMode == DiscountMode.Percent)
+                if (InvoiceDiscountMode == DiscountMode.Percentage)
                 {
                     // For example, a subtotal of 200 with 10 % gives 20.00. A fixed amount is
                     // capped at the subtotal; a percentage is not, but the base below is floored

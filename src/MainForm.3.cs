@@ -22,7 +22,7 @@ namespace QuickLedger
 
             // Only the first 40 matches are listed, so a broad search can leave items out of the
             // dropdown.
-            var matches = _db.SearchInventoryIndexed(typedText, maxResults: 40, itemsOnly: true);
+            var matches = _db.SearchInventoryIndexed(typedText, maxResults: 40, activeOnly: true);
 
             _suppressItemSearchTextChanged = true;
             _invSearchableItemCombo.BeginUpdate();
@@ -102,7 +102,7 @@ namespace QuickLedger
             // used, so typing a SKU and clicking Add still works.
             if (_invSearchableItemCombo.SelectedItem is not ComboItem ci)
             {
-                var matches = _db.SearchInventoryIndexed(_invSearchableItemCombo.Text, 1, itemsOnly: true);
+                var matches = _db.SearchInventoryIndexed(_invSearchableItemCombo.Text, 1, activeOnly: true);
                 if (matches.Count == 0)
                 {
                     MessageBox.Show("Please select an inventory item from the searchable dropdown.", "Item Required", MessageBoxButtons.OK, MessageBoxIcon.Warning);
@@ -231,7 +231,7 @@ namespace QuickLedger
                 InvoiceDate = _invDatePicker.Value.Date,
                 DueDate = _invDueDatePicker.Value.Date,
                 Lines = _currentInvoiceLines.ToList(),
-                InvoiceDiscountMode = _invDiscountModeCombo.SelectedIndex == 0 ? DiscountMode.Percentage : DiscountMode.FlatAmount,
+                InvoiceDiscountMode = _invDiscountModeCombo.SelectedIndex == 0 ? DiscountMode.Percentage : DiscountMode.FixedAmount,
                 InvoiceDiscountValue = _invDiscountValNum.Value,
                 TaxRatePercent = _invTaxRateNum.Value,
                 ShippingAmount = _invShippingNum.Value,

@@ -393,7 +393,7 @@ public sealed partial class MainForm : Form
     {
         _inventoryGrid.Rows.Clear();
         string q = _itemSearchBox?.Text ?? "";
-        var items = _db.SearchInventoryIndexed(q, 500, onlyActive: false);
+        var items = _db.SearchInventoryIndexed(q, 500, activeOnly: false);
 
         foreach (var item in items)
         {
