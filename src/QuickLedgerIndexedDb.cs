@@ -414,10 +414,10 @@ public sealed class QuickLedgerIndexedDb
 
     private void IndexCustomer(Customer c)
     {
-        if (_customersById.TryGetValue(c.Id, out var existing))
+        if (_customersById.ContainsKey(c.Id))
         {
-            var oldTokens = ExtractSearchTokens(existing.Code, existing.Name, existing.ContactPerson, existing.Phone, existing.Email);
-            foreach (var t in oldTokens) if (_customerTokenIndex.TryGetValue(t, out var bucket)) bucket.Remove(c.Id);
+            // The held object may be the edited one itself, so its old tokens can't be worked out.
+            foreach (var bucket in _customerTokenIndex.Values) bucket.Remove(c.Id);
         }
 
         _customersById[c.Id] = c;
@@ -439,8 +439,7 @@ public sealed class QuickLedgerIndexedDb
         if (_itemsById.TryGetValue(item.Id, out var existing))
         {
             if (!string.IsNullOrWhiteSpace(existing.Sku)) _itemIdBySku.Remove(existing.Sku);
-            var oldTokens = ExtractSearchTokens(existing.Sku, existing.Name, existing.Category, existing.Description);
-            foreach (var t in oldTokens) if (_itemTokenIndex.TryGetValue(t, out var bucket)) bucket.Remove(item.Id);
+            foreach (var bucket in _itemTokenIndex.Values) bucket.Remove(item.Id);
         }
 
         _itemsById[item.Id] = item;

@@ -212,8 +212,12 @@ public class FormJobs
         form.Call("OnInventoryGridRowDoubleClicked", grid, new DataGridViewCellEventArgs(0, 0));
         Assert.Equal("gal", baseUnits.SelectedItem);
         form.Get<NumericUpDown>("_itemStockNum").Value = 12m;
+        form.Get<TextBox>("_itemNameText").Text = "Matcha Concentrate";
         form.Call("OnSaveInventoryItemClicked", null, EventArgs.Empty);
         Assert.Equal(8, db.InventoryCount);
+        form.Get<TextBox>("_itemSearchBox").Text = "green";
+        Assert.Empty(grid.Column("Sku"));
+        form.Get<TextBox>("_itemSearchBox").Text = "matcha";
         Assert.Equal("OK", grid.Rows[0].Cells["Status"].Value);
 
         Assert.True(db.DeleteInventoryItem(item.Id, out _));
@@ -238,10 +242,15 @@ public class FormJobs
         form.Get<TextBox>("_custSearchBox").Text = "garden";
         Assert.Equal(new[] { "Garden State Deli" }, grid.Column("Name"));
         form.Call("OnCustomerGridRowDoubleClicked", grid, new DataGridViewCellEventArgs(0, 0));
+        form.Get<TextBox>("_custNameText").Text = "Meadow Lane Deli";
         form.Get<TextBox>("_custPhoneText").Text = "(201) 555-0199";
         form.Call("OnSaveCustomerClicked", null, EventArgs.Empty);
         Assert.Equal(5, db.CustomerCount);
         Assert.Equal(("CUST-105", "(201) 555-0199"), (added.Code, added.Phone));
+        form.Get<TextBox>("_custSearchBox").Text = "meadow";
+        Assert.Equal(new[] { "Meadow Lane Deli" }, grid.Column("Name"));
+        form.Get<TextBox>("_custSearchBox").Text = "garden";
+        Assert.Empty(grid.Column("Name"));
 
         form.Get<TextBox>("_custSearchBox").Text = "hudson";
         grid.CurrentCell = grid.Rows[0].Cells["Name"];
