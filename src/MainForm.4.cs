@@ -39,8 +39,9 @@ public sealed partial class MainForm : Form
 
         AddFieldLabel(panelGroup, "Customer:", 16, 60);
         _recCustomerCombo = new ComboBox { Location = new Point(90, 56), Width = 270, DropDownStyle = ComboBoxStyle.DropDownList };
-        // Each customer change reloads that customer's open invoices into the payment grid.
-        _recCustomerCombo.SelectedIndexChanged += (_, _) => RefreshReceiptOpenInvoicesForCustomer();
+        // Each customer change reloads that customer's open invoices into the payment grid, and
+        // the POS totals line, whose tax follows the customer.
+        _recCustomerCombo.SelectedIndexChanged += (_, _) => { RefreshReceiptOpenInvoicesForCustomer(); RefreshPosLinesGrid(); };
         panelGroup.Controls.Add(_recCustomerCombo);
 
         AddFieldLabel(panelGroup, "Method:", 375, 60);

@@ -359,10 +359,11 @@ namespace QuickLedger
             }
 
             decimal subtotal = _currentPosLines.Sum(l => l.LineTotal);
-            // For the preview, tax depends only on EnableTax, not on the selected customer. It is
+            // As on Complete, a tax-exempt customer gets no tax, and walk-in pays it. Tax is
             // rounded once on the summed taxable lines, not per line. Example: 59.99 taxable at
             // 8.25% is 4.949175, shown as 4.95. Math.Round defaults to round-half-to-even.
-            decimal tax = _db.Settings.EnableTax ? Math.Round(_currentPosLines.Where(l => l.IsTaxable).Sum(l => l.LineTotal) * (_db.Settings.DefaultTaxRatePercent / 100m), 2) : 0m;
+            var customer = _db.GetCustomerById((_recCustomerCombo.SelectedItem as ComboItem)?.Id ?? "");
+            decimal tax = _db.Settings.EnableTax && (customer == null || !customer.TaxExempt) ? Math.Round(_currentPosLines.Where(l => l.IsTaxable).Sum(l => l.LineTotal) * (_db.Settings.DefaultTaxRatePercent / 100m), 2) : 0m;
             decimal total = subtotal + tax;
             _posTotalLabel.Text = $"POS Subtotal: {subtotal:C2}  |  {_db.Settings.TaxLabel}: {tax:C2}  |  TOTAL IMMEDIATE SALE: {total:C2}";
         }

@@ -145,6 +145,12 @@ public class FormJobs
         form.Get<NumericUpDown>("_posQtyNum").Value = 500m;
         form.Call("OnAddPosLineClicked", null, EventArgs.Empty);
         Assert.Equal("POS Subtotal: $12.25  |  Sales Tax: $0.81  |  TOTAL IMMEDIATE SALE: $13.06", form.Get<Label>("_posTotalLabel").Text);
+        // Complete charges a tax-exempt customer no tax, and the totals line follows the pick.
+        var exempt = db.Customer("Tri-State Grocers Corp");
+        exempt.TaxExempt = true;
+        db.UpsertCustomer(exempt);
+        form.Get<ComboBox>("_recCustomerCombo").Pick("Tri-State");
+        Assert.Equal("POS Subtotal: $12.25  |  Sales Tax: $0.00  |  TOTAL IMMEDIATE SALE: $12.25", form.Get<Label>("_posTotalLabel").Text);
 
         var receipt = new Receipt { PosLines = form.Get<List<DocumentLineItem>>("_currentPosLines").ToList(), TotalAmount = 13.06m };
         db.RecordDirectCashSaleReceipt(receipt, out var error);
