@@ -125,11 +125,11 @@ namespace QuickLedger
             _invConversionHintLabel = new Label { Text = "Tip: Type in Search Inventory to autocomplete, or press Enter in Qty/Price to add the line immediately. You can also edit Qty, Price, or Disc% directly in the table below.", Location = new Point(10, 60), AutoSize = true, ForeColor = Color.FromArgb(100, 116, 139), Font = new Font("Segoe UI", 8.5f, FontStyle.Italic) };
             itemsPanel.Controls.Add(_invConversionHintLabel);
 
-            itemsPanel.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
+            itemsPanel.Anchor = AnchorStyles.Top | AnchorStyles.Left;
             _invEditorGroup.Controls.Add(itemsPanel);
 
             _invLinesGrid = CreateStandardGrid(new Point(14, 154), new Size(1285, 195));
-            _invLinesGrid.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
+            _invLinesGrid.Anchor = AnchorStyles.Top | AnchorStyles.Left;
             // The grid is made editable so that each column's own ReadOnly flag decides what can
             // be changed. Only Desc, Qty, Price and Disc accept edits.
             _invLinesGrid.ReadOnly = false;
@@ -181,7 +181,7 @@ namespace QuickLedger
             _invShippingPanel.Controls.Add(_invShippingNum);
             fPanel.Controls.Add(_invShippingPanel);
 
-            _invTotalsSummaryLabel = new Label { Location = new Point(10, 50), Size = new Size(760, 32), Font = new Font("Segoe UI", 10.5f, FontStyle.Bold), ForeColor = Color.FromArgb(15, 23, 42), Text = "Subtotal: $0.00   |   Discount: $0.00   |   Tax: $0.00   |   Shipping: $0.00   |   TOTAL: $0.00" };
+            _invTotalsSummaryLabel = new Label { Location = new Point(10, 50), Size = new Size(760, 40), Font = new Font("Segoe UI", 10.5f, FontStyle.Bold), ForeColor = Color.FromArgb(15, 23, 42), Text = "Subtotal: $0.00   |   Discount: $0.00   |   Tax: $0.00   |   Shipping: $0.00   |   TOTAL: $0.00" };
             fPanel.Controls.Add(_invTotalsSummaryLabel);
 
             _saveInvBtn = CreateActionButton("Create", new Point(980, 22), new Size(140, 42), Color.FromArgb(15, 23, 42));
@@ -192,7 +192,7 @@ namespace QuickLedger
             clrInvBtn.Click += (s, e) => ResetInvoiceBuilder();
             fPanel.Controls.Add(clrInvBtn);
 
-            fPanel.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
+            fPanel.Anchor = AnchorStyles.Top | AnchorStyles.Left;
             _invEditorGroup.Controls.Add(fPanel);
 
             sc.Panel1.Controls.Add(_invEditorGroup);
