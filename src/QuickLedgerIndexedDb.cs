@@ -208,8 +208,9 @@ public sealed class QuickLedgerIndexedDb
         // 2. Replay Write-Ahead Log (WAL) incrementally
         if (File.Exists(_walPath))
         {
-            using var fs = new FileStream(_walPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+            using var fs = new FileStream(_walPath, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite);
             using var br = new BinaryReader(fs, Encoding.UTF8);
+            long replayedLength = 0;
 
             while (fs.Position + 9 <= fs.Length) // min WAL record size
             {
@@ -261,6 +262,7 @@ public sealed class QuickLedgerIndexedDb
 
                     _walMutationCount++;
                     isFreshDatabase = false;
+                    replayedLength = fs.Position;
                 }
                 catch
                 {
@@ -268,6 +270,9 @@ public sealed class QuickLedgerIndexedDb
                     break;
                 }
             }
+
+            // The torn tail is cut off, so frames appended from now on follow the last whole record.
+            if (replayedLength < fs.Length) fs.SetLength(replayedLength);
         }
 
         // 3. Seed initial sample dataset if completely fresh
@@ -357,8 +362,9 @@ public sealed class QuickLedgerIndexedDb
             bw.Flush();
         }
 
-        if (File.Exists(_snapshotPath)) File.Delete(_snapshotPath);
-        File.Move(tempPath, _snapshotPath);
+        // The old snapshot is swapped for the new one in one step, so no moment is left without one.
+        if (File.Exists(_snapshotPath)) File.Replace(tempPath, _snapshotPath, null);
+        else File.Move(tempPath, _snapshotPath);
 
         if (File.Exists(_walPath)) File.Delete(_walPath);
         _walMutationCount = 0;
@@ -376,6 +382,15 @@ public sealed class QuickLedgerIndexedDb
     {
         if (!File.Exists(backupFilePath))
             throw new FileNotFoundException("Backup file not found.", backupFilePath);
+
+        // A file without the snapshot header would load as a fresh database and be reseeded, so it
+        // is refused before the current data is touched.
+        using (var backup = File.OpenRead(backupFilePath))
+        {
+            var header = new byte[MagicHeader.Length];
+            if (backup.Read(header, 0, header.Length) != header.Length || !header.SequenceEqual(MagicHeader))
+                throw new InvalidDataException("The file is not a QuickLedger backup.");
+        }
 
         if (File.Exists(_walPath)) File.Delete(_walPath);
         File.Copy(backupFilePath, _snapshotPath, overwrite: true);
@@ -459,6 +474,10 @@ public sealed class QuickLedgerIndexedDb
 
     private void IndexInvoice(Invoice inv)
     {
+        // The held invoice may be the edited one itself, so its old customer can't be read; the id
+        // leaves every customer's bucket before it joins its own.
+        if (_invoicesById.ContainsKey(inv.Id))
+            foreach (var held in _invoiceIdsByCustomer.Values) held.Remove(inv.Id);
         _invoicesById[inv.Id] = inv;
 
         if (!string.IsNullOrWhiteSpace(inv.CustomerId))
@@ -479,6 +498,8 @@ public sealed class QuickLedgerIndexedDb
 
     private void IndexReceipt(Receipt rec)
     {
+        if (_receiptsById.ContainsKey(rec.Id))
+            foreach (var held in _receiptIdsByCustomer.Values) held.Remove(rec.Id);
         _receiptsById[rec.Id] = rec;
         if (!string.IsNullOrWhiteSpace(rec.CustomerId))
         {
@@ -791,9 +812,11 @@ public sealed class QuickLedgerIndexedDb
                     if (wasDeducted && oldInv != null)
                         availableStock += oldInv.Lines.Where(l => l.ItemId == item.Id).Sum(l => l.BaseUomQuantity);
 
-                    if (line.BaseUomQuantity > availableStock)
+                    // Every line of this item counts against the stock together.
+                    decimal neededStock = invoice.Lines.Where(l => l.ItemId == item.Id).Sum(l => l.BaseUomQuantity);
+                    if (neededStock > availableStock)
                     {
-                        errorMessage = $"Insufficient physical stock for [{item.Sku}] {item.Name}. Needed: {line.BaseUomQuantity:N4} {item.BaseUom}, Available: {availableStock:N4} {item.BaseUom}.";
+                        errorMessage = $"Insufficient physical stock for [{item.Sku}] {item.Name}. Needed: {neededStock:N4} {item.BaseUom}, Available: {availableStock:N4} {item.BaseUom}.";
                         return;
                     }
                 }
@@ -848,7 +871,6 @@ public sealed class QuickLedgerIndexedDb
         }
 
         receipt.Type = ReceiptType.InvoicePayment;
-        receipt.TotalAmount = receipt.Allocations.Sum(a => a.AppliedAmount);
 
         foreach (var alloc in receipt.Allocations)
         {
@@ -856,6 +878,9 @@ public sealed class QuickLedgerIndexedDb
             var inv = GetInvoiceById(alloc.InvoiceId);
             if (inv != null)
             {
+                // Only what the balance takes is kept on the allocation, so deleting the receipt
+                // gives back exactly what was applied.
+                alloc.AppliedAmount = Math.Min(alloc.AppliedAmount, Math.Max(0m, inv.TotalAmount - inv.AmountPaid));
                 inv.AmountPaid = Math.Min(inv.TotalAmount, inv.AmountPaid + alloc.AppliedAmount);
                 var cust = GetCustomerById(inv.CustomerId);
                 inv.RecalculateTotals(Settings, cust != null && cust.TaxExempt);
@@ -863,6 +888,7 @@ public sealed class QuickLedgerIndexedDb
                 AppendWalFrame(WalRecordType.InvoiceUpsert, w => inv.WriteTo(w));
             }
         }
+        receipt.TotalAmount = receipt.Allocations.Sum(a => a.AppliedAmount);
 
         if (string.IsNullOrWhiteSpace(receipt.ReceiptNumber))
         {
@@ -892,9 +918,11 @@ public sealed class QuickLedgerIndexedDb
                 line.BaseUom = item.BaseUom;
                 line.BaseUomQuantity = UnitOfMeasureEngine.ConvertQuantity(line.Quantity, line.SelectedUom, item.BaseUom);
 
-                if (Settings.PreventNegativeStock && line.BaseUomQuantity > item.StockOnHand)
+                // Every line of this item counts against the stock together.
+                decimal neededStock = receipt.PosLines.Where(l => l.ItemId == item.Id).Sum(l => l.BaseUomQuantity);
+                if (Settings.PreventNegativeStock && neededStock > item.StockOnHand)
                 {
-                    errorMessage = $"Insufficient physical stock for [{item.Sku}] {item.Name}. Needed: {line.BaseUomQuantity:N4} {item.BaseUom}, Available: {item.StockOnHand:N4} {item.BaseUom}.";
+                    errorMessage = $"Insufficient physical stock for [{item.Sku}] {item.Name}. Needed: {neededStock:N4} {item.BaseUom}, Available: {item.StockOnHand:N4} {item.BaseUom}.";
                     return;
                 }
             }

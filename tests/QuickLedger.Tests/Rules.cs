@@ -127,6 +127,17 @@ public class Rules
         Assert.StartsWith("Insufficient physical stock for [EQP-SCL-PCS]", error);
         Assert.Equal((7m, 3, 1004), (scale.StockOnHand, db.InvoiceCount, db.Settings.NextInvoiceSequence));
 
+        // Lines of one item count together: 4 + 4 pcs, or 2 + 2 pairs, is over 7.
+        var twoLines = ForScales(4m);
+        twoLines.Lines.Add(new DocumentLineItem { ItemId = scale.Id, SelectedUom = "pcs", Quantity = 4m });
+        db.SaveInvoice(twoLines, out error);
+        Assert.StartsWith("Insufficient physical stock for [EQP-SCL-PCS]", error);
+        var twoSales = SaleOfScales(2m);
+        twoSales.PosLines.Add(new DocumentLineItem { ItemId = scale.Id, SelectedUom = "pair", Quantity = 2m });
+        db.RecordDirectCashSaleReceipt(twoSales, out error);
+        Assert.StartsWith("Insufficient physical stock for [EQP-SCL-PCS]", error);
+        Assert.Equal((7m, 3, 1), (scale.StockOnHand, db.InvoiceCount, db.ReceiptCount));
+
         db.SaveInvoice(ForScales(10m, db.Invoice("INV-1003")), out error);
         Assert.Null(error);
         Assert.Equal(0m, scale.StockOnHand);
@@ -165,17 +176,23 @@ public class Rules
     {
         var db = Open.FreshDb(out _);
         var invoice = db.Invoice("INV-1002");
-        void Pay(decimal amount)
+        Receipt Pay(decimal amount)
         {
             var receipt = new Receipt { CustomerId = invoice.CustomerId };
             receipt.Allocations.Add(new InvoicePaymentAllocation { InvoiceId = invoice.Id, AppliedAmount = amount });
             db.RecordInvoicePaymentReceipt(receipt, out _);
+            return receipt;
         }
 
         Pay(100m);
         Assert.Equal((InvoiceStatus.Partial, 481.54m), (invoice.Status, invoice.BalanceDue));
-        Pay(1000m);
+        var over = Pay(1000m);
         Assert.Equal((InvoiceStatus.Paid, 581.54m, 0m), (invoice.Status, invoice.AmountPaid, invoice.BalanceDue));
+
+        // The receipt keeps what was applied, so deleting it leaves the first payment standing.
+        Assert.Equal(481.54m, over.TotalAmount);
+        db.DeleteReceipt(over.Id, out _);
+        Assert.Equal((InvoiceStatus.Partial, 100m), (invoice.Status, invoice.AmountPaid));
     }
 
     [Fact]
@@ -248,5 +265,9 @@ public class Rules
 
         Assert.Contains(reopened.GetAllCustomers(), c => c.Name == "Kept Before The Tear");
         Assert.Equal(1, reopened.PendingWalFrames);
+
+        // What is saved after the tear is found on the next start.
+        reopened.UpsertCustomer(new Customer { Name = "Saved After The Tear" });
+        Assert.Contains(new QuickLedgerIndexedDb(dir).GetAllCustomers(), c => c.Name == "Saved After The Tear");
     }
 }

@@ -61,6 +61,12 @@ public class StoreJobs
         Assert.Equal(new[] { "Before Backup" }, db.GetAllCustomers().Select(c => c.Name).Where(n => n.EndsWith("Backup")));
         Assert.Equal(3, db.InvoiceCount);
         Assert.Equal(3, new QuickLedgerIndexedDb(dir).InvoiceCount);
+
+        // A file that is not a backup is refused and the data stays.
+        string notABackup = Path.Combine(dir, "notes.qldb");
+        File.WriteAllText(notABackup, "not a backup");
+        Assert.Throws<InvalidDataException>(() => db.RestoreDatabaseFrom(notABackup));
+        Assert.Contains(new QuickLedgerIndexedDb(dir).GetAllCustomers(), c => c.Name == "Before Backup");
     }
 
     [Fact]
