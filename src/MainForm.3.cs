@@ -99,7 +99,8 @@ namespace QuickLedger
         private void OnAddInvoiceLineClicked(object? sender, EventArgs e)
         {
             // If nothing was picked from the dropdown, the top search match for the typed text is
-            // used, so typing a SKU and clicking Add still works.
+            // picked, which fills its price, unit, description and tax flag, so typing a SKU and
+            // clicking Add still works.
             if (_invSearchableItemCombo.SelectedItem is not ComboItem ci)
             {
                 var matches = _db.SearchInventoryIndexed(_invSearchableItemCombo.Text, 1, activeOnly: true);
@@ -109,6 +110,7 @@ namespace QuickLedger
                     return;
                 }
                 ci = new ComboItem(matches[0].Id, matches[0].DisplaySearchText);
+                _invSearchableItemCombo.SelectedIndex = _invSearchableItemCombo.Items.Add(ci);
             }
 
             var item = _db.GetInventoryItemById(ci.Id);
@@ -157,9 +159,9 @@ namespace QuickLedger
 
             line.Description = row.Cells["Desc"].Value?.ToString() ?? "";
             
-            // Cells hold formatted text, such as "1,234.500" from N3, so symbols and separators
-            // are stripped before parsing; that example parses as 1234.5.
-            string qtyStr = (row.Cells["Qty"].Value?.ToString() ?? "").Replace("$", "").Replace(",", "").Trim();
+            // Cells hold formatted text, such as "1,234.500" from N3, so symbols and the culture's
+            // group separators are stripped before parsing; that example parses as 1234.5.
+            string qtyStr = (row.Cells["Qty"].Value?.ToString() ?? "").Replace("$", "").Replace(CultureInfo.CurrentCulture.NumberFormat.NumberGroupSeparator, "").Trim();
             // An unparsable or non-positive quantity keeps the old value, and the refresh below
             // puts it back in the cell.
             if (decimal.TryParse(qtyStr, NumberStyles.Any, CultureInfo.CurrentCulture, out decimal q) && q > 0)
@@ -170,7 +172,7 @@ namespace QuickLedger
                 line.BaseUomQuantity = item != null ? UnitOfMeasureEngine.ConvertQuantity(line.Quantity, line.SelectedUom, item.BaseUom) : line.Quantity;
             }
 
-            string priceStr = (row.Cells["Price"].Value?.ToString() ?? "").Replace("$", "").Replace(",", "").Trim();
+            string priceStr = (row.Cells["Price"].Value?.ToString() ?? "").Replace("$", "").Replace(CultureInfo.CurrentCulture.NumberFormat.NumberGroupSeparator, "").Trim();
             if (decimal.TryParse(priceStr, NumberStyles.Any, CultureInfo.CurrentCulture, out decimal p) && p >= 0)
             {
                 line.UnitPrice = p;

@@ -201,9 +201,10 @@ public sealed partial class MainForm : Form
             var lineItem = _currentPosLines[e.RowIndex];
             var row = _posLinesGrid.Rows[e.RowIndex];
 
-            // Commas are stripped before parsing, and only a quantity above zero is taken;
-            // otherwise the line keeps its old quantity and the refresh shows it again.
-            if (decimal.TryParse((row.Cells["Qty"].Value?.ToString() ?? "").Replace(",", "").Trim(), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.CurrentCulture, out decimal q) && q > 0)
+            // The culture's group separators are stripped before parsing, and only a quantity
+            // above zero is taken; otherwise the line keeps its old quantity and the refresh shows
+            // it again.
+            if (decimal.TryParse((row.Cells["Qty"].Value?.ToString() ?? "").Replace(System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberGroupSeparator, "").Trim(), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.CurrentCulture, out decimal q) && q > 0)
             {
                 lineItem.Quantity = q;
                 var invItem = _db.GetInventoryItemById(lineItem.ItemId);
@@ -214,7 +215,7 @@ public sealed partial class MainForm : Form
             }
             // A zero price is accepted, while a negative or unparsable one leaves the previous
             // price in place.
-            if (decimal.TryParse((row.Cells["Price"].Value?.ToString() ?? "").Replace("$", "").Replace(",", "").Trim(), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.CurrentCulture, out decimal p) && p >= 0)
+            if (decimal.TryParse((row.Cells["Price"].Value?.ToString() ?? "").Replace("$", "").Replace(System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberGroupSeparator, "").Trim(), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.CurrentCulture, out decimal p) && p >= 0)
             {
                 lineItem.UnitPrice = p;
             }

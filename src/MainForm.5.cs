@@ -164,10 +164,10 @@ namespace QuickLedger
                 var invNum = row.Cells["InvoiceNum"].Value?.ToString();
                 var payStr = row.Cells["PayNow"].Value?.ToString() ?? "0";
 
-                // Tries invariant parsing first, then the current culture. A cell that neither
-                // accepts is skipped rather than reported.
-                if (decimal.TryParse(payStr, NumberStyles.Any, CultureInfo.InvariantCulture, out var payVal) ||
-                    decimal.TryParse(payStr, NumberStyles.Any, CultureInfo.CurrentCulture, out payVal))
+                // Tries the current culture first, which formatted the cell, then invariant
+                // parsing. A cell that neither accepts is skipped rather than reported.
+                if (decimal.TryParse(payStr, NumberStyles.Any, CultureInfo.CurrentCulture, out var payVal) ||
+                    decimal.TryParse(payStr, NumberStyles.Any, CultureInfo.InvariantCulture, out payVal))
                 {
                     if (payVal > 0)
                     {
@@ -300,7 +300,8 @@ namespace QuickLedger
         private void OnAddPosLineClicked(object? sender, EventArgs e)
         {
             // If nothing was picked from the list, the first indexed match for the typed text is
-            // used. No match means nothing is added and no message is shown.
+            // picked, which fills its unit and price. No match means nothing is added and no
+            // message is shown.
             if (_posSearchableItemCombo.SelectedItem is not ComboItem ci)
             {
                 var typed = _posSearchableItemCombo.Text;
@@ -311,6 +312,7 @@ namespace QuickLedger
                 }
 
                 ci = new ComboItem(matches[0].Id, matches[0].DisplaySearchText);
+                _posSearchableItemCombo.SelectedIndex = _posSearchableItemCombo.Items.Add(ci);
             }
 
             var item = _db.GetInventoryItemById(ci.Id);

@@ -198,8 +198,10 @@ namespace QuickLedger
             // instead, so the upsert adds a new record rather than failing.
             Customer customer = _editingCustomerId == null ? new Customer() : (_db.GetCustomerById(_editingCustomerId) ?? new Customer());
             // An existing code is kept as is. A blank code gets one generated from the current
-            // count, e.g. 4 customers gives "CUST-105".
-            customer.Code = string.IsNullOrWhiteSpace(_custCodeText.Text) ? "CUST-" + (_db.CustomerCount + 101) : _custCodeText.Text.Trim();
+            // count, e.g. 4 customers gives "CUST-105", moved on past any code already taken.
+            int codeNumber = _db.CustomerCount + 101;
+            while (_db.GetAllCustomers().Any(c => c.Code == "CUST-" + codeNumber)) codeNumber++;
+            customer.Code = string.IsNullOrWhiteSpace(_custCodeText.Text) ? "CUST-" + codeNumber : _custCodeText.Text.Trim();
             customer.Name = _custNameText.Text.Trim();
             customer.ContactPerson = _custContactText.Text.Trim();
             customer.Phone = _custPhoneText.Text.Trim();

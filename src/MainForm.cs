@@ -509,13 +509,16 @@ namespace QuickLedger
             Rectangle textRect = new Rectangle(tabArea.X + 16, tabArea.Y, tabArea.Width - 22, tabArea.Height);
             // EndEllipsis trims titles that do not fit the 210 px tab instead of wrapping them
             // onto a second line.
-            TextRenderer.DrawText(
-                g, 
-                text, 
-                new Font("Segoe UI", 9.5f, isSelected ? FontStyle.Bold : FontStyle.Regular), 
-                textRect, 
-                textColor, 
-                TextFormatFlags.VerticalCenter | TextFormatFlags.Left | TextFormatFlags.EndEllipsis);
+            using (Font tabFont = new Font("Segoe UI", 9.5f, isSelected ? FontStyle.Bold : FontStyle.Regular))
+            {
+                TextRenderer.DrawText(
+                    g, 
+                    text, 
+                    tabFont, 
+                    textRect, 
+                    textColor, 
+                    TextFormatFlags.VerticalCenter | TextFormatFlags.Left | TextFormatFlags.EndEllipsis);
+            }
         }
 
         #endregion

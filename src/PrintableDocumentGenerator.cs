@@ -367,10 +367,11 @@ public static class PrintableDocumentGenerator
                     g.DrawString("Amount Applied", headerFont, Brushes.White, x + contentWidth - 8, y + 4, rightAlign);
                     y += 26;
 
-                    // This loop has no page-break check. All rows are drawn in one pass, and the
-                    // callback always reports a single page.
+                    // Rows stop once the next 26-high row would leave less than the 64 units the
+                    // total and notes need; the rest follow on the next page under the same headings.
                     while (rowIndex < rec.Allocations.Count)
                     {
+                        if (y + 26 > bounds.Bottom - 64) return true; // Paginate
                         var alloc = rec.Allocations[rowIndex];
                         g.DrawString(alloc.InvoiceNumber ?? "", regularFont, darkBrush, x + 8, y + 5);
                         g.DrawString(alloc.AppliedAmount.ToString("C2"), headerFont, darkBrush, x + contentWidth - 8, y + 5, rightAlign);
@@ -392,6 +393,7 @@ public static class PrintableDocumentGenerator
 
                     while (rowIndex < rec.PosLines.Count)
                     {
+                        if (y + 26 > bounds.Bottom - 64) return true; // Paginate
                         var line = rec.PosLines[rowIndex];
                         g.DrawString(line.Sku ?? "", regularFont, darkBrush, x + 6, y + 5);
                         g.DrawString(line.ItemName ?? "", regularFont, darkBrush, x + 110, y + 5);
@@ -426,12 +428,15 @@ public static class PrintableDocumentGenerator
     {
         if (openInvoices == null) openInvoices = new List<Invoice>();
 
-        // detailIndex tracks progress through the detail table across pages, and summaryPrinted
-        // keeps the summary table to the first page. Both are reset when a job begins.
+        // summaryIndex and detailIndex track progress through the two tables across pages, and
+        // summaryPrinted ends the summary once its last row is drawn. All are reset when a job
+        // begins.
+        int summaryIndex = 0;
         int detailIndex = 0;
         bool summaryPrinted = false;
         ExecuteNativePrintJob("Pending_Payments_AR_Aging_Report", () =>
         {
+            summaryIndex = 0;
             detailIndex = 0;
             summaryPrinted = false;
         }, (g, bounds) =>
@@ -457,8 +462,8 @@ public static class PrintableDocumentGenerator
                 g.DrawString($"Generated: {DateTime.Now:yyyy-MM-dd HH:mm}   |   Open Invoices: {openInvoices.Count}   |   Total Pending: {openInvoices.Sum(i => i.BalanceDue):C2}", headerFont, darkBrush, x, y);
                 y += 24;
 
-                // Only the first page shows the summary; later pages start directly with the
-                // detail table.
+                // The summary continues until its last customer is drawn; later pages start
+                // directly with the detail table.
                 if (!summaryPrinted)
                 {
                     g.DrawString("1. A/R Aging Summary by Customer", subTitleFont, darkBrush, x, y);
@@ -478,8 +483,12 @@ public static class PrintableDocumentGenerator
                     // with a blank name.
                     var grouped = openInvoices.GroupBy(i => i.CustomerName).OrderByDescending(grp => grp.Sum(item => item.BalanceDue));
 
-                    foreach (var group in grouped)
+                    foreach (var group in grouped.Skip(summaryIndex))
                     {
+                        // A row that would pass the bottom margin moves, with the rest, to the
+                        // next page, which draws the summary headings again.
+                        if (y + 24 > bounds.Bottom) return true; // Paginate
+
                         // Buckets follow DaysPastDue: 0 is current, then 1-30, 31-60 and 61-90.
                         // Amounts over 90 days have no column of their own and only count in the
                         // last column, which is the customer's full balance. Example: 100.00 at 0
@@ -501,6 +510,7 @@ public static class PrintableDocumentGenerator
 
                         y += 22;
                         g.DrawLine(borderPen, x, y, x + width, y);
+                        summaryIndex++;
                     }
 
                     summaryPrinted = true;

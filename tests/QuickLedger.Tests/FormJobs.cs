@@ -1,3 +1,5 @@
+using System.Globalization;
+
 namespace QuickLedger.Tests;
 
 /// <summary>
@@ -49,6 +51,14 @@ public class FormJobs
         Assert.Equal("INV-1004", invoice.InvoiceNumber);
         Assert.Equal(113.32m, db.GetInvoiceById(invoice.Id)!.TotalAmount);
         Assert.Equal(62.25m - 4.5359m, db.GetInventoryItemBySku("CHC-BEL-KG")!.StockOnHand);
+
+        // A SKU typed after an earlier pick adds that item at its own price and unit.
+        var search = form.Get<ComboBox>("_invSearchableItemCombo");
+        search.Pick("[SPC-SAF-OZ]");
+        search.Type("FLR-ORG-LB");
+        form.Call("OnAddInvoiceLineClicked", null, EventArgs.Empty);
+        var typed = form.Get<List<DocumentLineItem>>("_currentInvoiceLines").Last();
+        Assert.Equal(("FLR-ORG-LB", "lb", db.GetInventoryItemBySku("FLR-ORG-LB")!.UnitPrice, false), (typed.Sku, typed.SelectedUom, typed.UnitPrice, typed.IsTaxable));
     }
 
     [Fact]
@@ -65,16 +75,26 @@ public class FormJobs
 
         lines.Rows[0].Cells["Qty"].Value = "5";
         form.Call("OnInvoiceLinesGridCellEndEdit", lines, new DataGridViewCellEventArgs(lines.Columns["Qty"].Index, 0));
+        // A decimal comma, where the culture writes one, is read as the decimal point.
+        Thread.CurrentThread.CurrentCulture = CultureInfo.GetCultureInfo("de-DE");
+        lines.Rows[0].Cells["Price"].Value = "12,5";
+        form.Call("OnInvoiceLinesGridCellEndEdit", lines, new DataGridViewCellEventArgs(lines.Columns["Price"].Index, 0));
+        Thread.CurrentThread.CurrentCulture = CultureInfo.GetCultureInfo("en-US");
+        Assert.Equal(12.5m, form.Get<List<DocumentLineItem>>("_currentInvoiceLines")[0].UnitPrice);
         Application.DoEvents();
         lines.CurrentCell = lines.Rows[1].Cells["Sku"];
         lines.ContextMenuStrip.Items[0].PerformClick();
         Assert.Equal(new[] { "5.000" }, lines.Column("Qty"));
+        var triState = db.Customer("Tri-State Grocers Corp");
+        form.Get<ComboBox>("_invCustomerCombo").Pick("Bergen");
 
         var invoice = (Invoice)form.Call("BuildDraftInvoiceFromForm")!;
         db.SaveInvoice(invoice, out var error);
 
         Assert.Null(error);
         Assert.Equal("INV-1003", invoice.InvoiceNumber);
+        Assert.Empty(db.GetAllInvoices(triState.Id));
+        Assert.Contains(invoice, db.GetOpenInvoices(db.Customer("Bergen Artisan Bakery").Id));
         Assert.Equal(3, db.InvoiceCount);
         Assert.Equal(7m + 3m - 5m, db.GetInventoryItemBySku("EQP-SCL-PCS")!.StockOnHand);
         Assert.Equal(95m + 20m, db.GetInventoryItemBySku("OIL-EVOO-L")!.StockOnHand);
@@ -161,6 +181,21 @@ public class FormJobs
 
         db.RecordDirectCashSaleReceipt(new Receipt(), out error);
         Assert.Equal("Please add at least one inventory item to the Cash Sales Receipt.", error);
+
+        // A name typed after an earlier pick adds that item at its own price and unit, and a
+        // decimal comma typed in the grid, where the culture writes one, is the decimal point.
+        var search = form.Get<ComboBox>("_posSearchableItemCombo");
+        search.Pick("[SPC-SAF-OZ]");
+        search.Type("olive");
+        form.Call("OnAddPosLineClicked", null, EventArgs.Empty);
+        var typed = form.Get<List<DocumentLineItem>>("_currentPosLines").Last();
+        Assert.Equal(("OIL-EVOO-L", "L", db.GetInventoryItemBySku("OIL-EVOO-L")!.UnitPrice), (typed.Sku, typed.SelectedUom, typed.UnitPrice));
+        var grid = form.Get<DataGridView>("_posLinesGrid");
+        Thread.CurrentThread.CurrentCulture = CultureInfo.GetCultureInfo("de-DE");
+        grid.Rows[1].Cells["Qty"].Value = "2,5";
+        grid.Raise("OnCellEndEdit", new DataGridViewCellEventArgs(grid.Columns["Qty"].Index, 1));
+        Thread.CurrentThread.CurrentCulture = CultureInfo.GetCultureInfo("en-US");
+        Assert.Equal(2.5m, typed.Quantity);
     }
 
     [Fact]
@@ -264,6 +299,12 @@ public class FormJobs
         Assert.Equal(1, form.Get<TabControl>("_mainTabs").SelectedIndex);
         Assert.Equal("Hudson Valley Roasters LLC", form.Get<ComboBox>("_recCustomerCombo").Text);
         Assert.Equal(new[] { "INV-1001" }, form.Get<DataGridView>("_recOpenInvoicesGrid").Column("InvoiceNum"));
+
+        // After an older customer is deleted, a new code still skips the codes in use.
+        Assert.True(db.DeleteCustomer(db.Customer("Walk-In Cash Customer").Id, out _));
+        form.Get<TextBox>("_custNameText").Text = "Harbor Deli";
+        form.Call("OnSaveCustomerClicked", null, EventArgs.Empty);
+        Assert.Equal("CUST-106", db.Customer("Harbor Deli").Code);
 
         Assert.True(db.DeleteCustomer(added.Id, out _));
         Assert.Equal(4, db.CustomerCount);

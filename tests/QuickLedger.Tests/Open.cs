@@ -44,6 +44,13 @@ internal static class Open
     public static void Pick(this ComboBox combo, string captionStart) =>
         combo.SelectedItem = combo.Items.Cast<object>().First(o => o.ToString()!.StartsWith(captionStart, StringComparison.Ordinal));
 
+    /// <summary>Types text into a combo as a user would, so its TextUpdate handler runs.</summary>
+    public static void Type(this ComboBox combo, string text)
+    {
+        combo.Text = text;
+        combo.Raise("OnTextUpdate", EventArgs.Empty);
+    }
+
     public static string[] Column(this DataGridView grid, string column) =>
         grid.Rows.Cast<DataGridViewRow>().Select(r => r.Cells[column].Value?.ToString() ?? "").ToArray();
 
