@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
-using System.Drawing.Drawing2D;
 using System.Globalization;
 
 namespace QuickLedger

@@ -1,5 +1,3 @@
-using System.Security.Cryptography;
-
 namespace QuickLedger;
 
 public sealed partial class MainForm : Form

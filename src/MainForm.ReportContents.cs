@@ -1,11 +1,6 @@
 using System;
-using System.ComponentModel;
 using System.Drawing;
-using System.Drawing.Drawing2D;
-using System.Drawing.Printing;
 using System.Linq;
-using System.Security.Cryptography;
-using System.Text.Json;
 using System.Windows.Forms;
 
 namespace QuickLedger;
