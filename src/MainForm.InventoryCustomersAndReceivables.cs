@@ -321,14 +321,14 @@ namespace QuickLedger
 
             _arReportBannerLabel.Paint += (s, e) =>
             {
-                using SolidBrush excelAmberBar = new SolidBrush(Color.FromArgb(217, 119, 6));
-                using Pen excelBorderPen = new Pen(Color.FromArgb(253, 230, 138), 1f);
+                using SolidBrush amberBar = new SolidBrush(Color.FromArgb(217, 119, 6));
+                using Pen borderPen = new Pen(Color.FromArgb(253, 230, 138), 1f);
                 // Runs after the label has drawn its text. The 5-pixel bar sits inside the
                 // 10-pixel left padding, so it never covers the text.
-                e.Graphics.FillRectangle(excelAmberBar, 0, 0, 5, _arReportBannerLabel.Height);
+                e.Graphics.FillRectangle(amberBar, 0, 0, 5, _arReportBannerLabel.Height);
                 // DrawRectangle covers width+1 and height+1 pixels, so subtracting 1 keeps the
                 // right and bottom edges inside the label.
-                e.Graphics.DrawRectangle(excelBorderPen, 0, 0, _arReportBannerLabel.Width - 1, _arReportBannerLabel.Height - 1);
+                e.Graphics.DrawRectangle(borderPen, 0, 0, _arReportBannerLabel.Width - 1, _arReportBannerLabel.Height - 1);
             };
             reportToolbar.Controls.Add(_arReportBannerLabel);
 
@@ -426,7 +426,7 @@ namespace QuickLedger
             invoiceMenu.Items.Add("Go to Customer in Receipts Tab", null, (s, e) =>
             {
                 if (_arOpenInvoicesDetailGrid.CurrentRow == null) return;
-                _arOpenInvoicesDetailGrid_JumpToReceipt(_arOpenInvoicesDetailGrid.CurrentRow.Index);
+                JumpToReceiptsFromArDetailRow(_arOpenInvoicesDetailGrid.CurrentRow.Index);
             });
             invoiceMenu.Items.Add("Print Selected Invoice...", null, (s, e) =>
             {

@@ -148,7 +148,7 @@ namespace QuickLedger
             _invLinesGrid.CellEndEdit += OnInvoiceLinesGridCellEndEdit;
             _invEditorGroup.Controls.Add(_invLinesGrid);
 
-            var fPanel = new Panel { Location = new Point(14, 356), Size = new Size(1285, 92), BackColor = Color.FromArgb(241, 245, 249), BorderStyle = BorderStyle.FixedSingle };
+            var footerPanel = new Panel { Location = new Point(14, 356), Size = new Size(1285, 92), BackColor = Color.FromArgb(241, 245, 249), BorderStyle = BorderStyle.FixedSingle };
             
             _invDiscountPanel = new Panel { Location = new Point(8, 8), Size = new Size(265, 36) };
             AddFieldLabel(_invDiscountPanel, "Inv Discount:", 2, 8);
@@ -163,7 +163,7 @@ namespace QuickLedger
             _invDiscountValNum = new NumericUpDown { Location = new Point(160, 4), Width = 95, DecimalPlaces = 2, Minimum = 0m, Maximum = 100000m };
             _invDiscountValNum.ValueChanged += (s, e) => RecalculateDraftInvoiceUI();
             _invDiscountPanel.Controls.Add(_invDiscountValNum);
-            fPanel.Controls.Add(_invDiscountPanel);
+            footerPanel.Controls.Add(_invDiscountPanel);
 
             _invTaxPanel = new Panel { Location = new Point(280, 8), Size = new Size(200, 36) };
             AddFieldLabel(_invTaxPanel, "Tax Rate (%):", 2, 8);
@@ -172,28 +172,28 @@ namespace QuickLedger
             _invTaxRateNum = new NumericUpDown { Location = new Point(92, 4), Width = 95, DecimalPlaces = 3, Minimum = 0m, Maximum = 50m, Value = _db.Settings.DefaultTaxRatePercent };
             _invTaxRateNum.ValueChanged += (s, e) => RecalculateDraftInvoiceUI();
             _invTaxPanel.Controls.Add(_invTaxRateNum);
-            fPanel.Controls.Add(_invTaxPanel);
+            footerPanel.Controls.Add(_invTaxPanel);
 
             _invShippingPanel = new Panel { Location = new Point(485, 8), Size = new Size(200, 36) };
             AddFieldLabel(_invShippingPanel, "Shipping ($):", 2, 8);
             _invShippingNum = new NumericUpDown { Location = new Point(92, 4), Width = 95, DecimalPlaces = 2, Minimum = 0m, Maximum = 100000m };
             _invShippingNum.ValueChanged += (s, e) => RecalculateDraftInvoiceUI();
             _invShippingPanel.Controls.Add(_invShippingNum);
-            fPanel.Controls.Add(_invShippingPanel);
+            footerPanel.Controls.Add(_invShippingPanel);
 
             _invTotalsSummaryLabel = new Label { Location = new Point(10, 50), Size = new Size(760, 40), Font = new Font("Segoe UI", 10.5f, FontStyle.Bold), ForeColor = Color.FromArgb(15, 23, 42), Text = "Subtotal: $0.00   |   Discount: $0.00   |   Tax: $0.00   |   Shipping: $0.00   |   TOTAL: $0.00" };
-            fPanel.Controls.Add(_invTotalsSummaryLabel);
+            footerPanel.Controls.Add(_invTotalsSummaryLabel);
 
             _saveInvBtn = CreateActionButton("Create", new Point(980, 22), new Size(140, 42), Color.FromArgb(15, 23, 42));
             _saveInvBtn.Click += OnSaveInvoiceClicked;
-            fPanel.Controls.Add(_saveInvBtn);
+            footerPanel.Controls.Add(_saveInvBtn);
 
             var clrInvBtn = CreateActionButton("Clear", new Point(1130, 22), new Size(140, 42), Color.White);
             clrInvBtn.Click += (s, e) => ResetInvoiceBuilder();
-            fPanel.Controls.Add(clrInvBtn);
+            footerPanel.Controls.Add(clrInvBtn);
 
-            fPanel.Anchor = AnchorStyles.Top | AnchorStyles.Left;
-            _invEditorGroup.Controls.Add(fPanel);
+            footerPanel.Anchor = AnchorStyles.Top | AnchorStyles.Left;
+            _invEditorGroup.Controls.Add(footerPanel);
 
             sc.Panel1.Controls.Add(_invEditorGroup);
 
@@ -218,10 +218,10 @@ namespace QuickLedger
             btnPrintInv.Click += OnPrintSelectedInvoiceClicked;
             toolsPanel.Controls.Add(btnPrintInv);
 
-            var btnEditInv = CreateActionButton("Complete", new Point(260, 2), new Size(130, 32), Color.FromArgb(15, 23, 42));
+            var btnCompleteInv = CreateActionButton("Complete", new Point(260, 2), new Size(130, 32), Color.FromArgb(15, 23, 42));
             // The record is identified by the hidden Id column, not by the visible invoice number.
-            btnEditInv.Click += (s, e) => { if (_allInvoicesGrid.CurrentRow == null) { MessageBox.Show("Select an invoice in the table first.", "Select Invoice", MessageBoxButtons.OK, MessageBoxIcon.Information); return; } string iId = _allInvoicesGrid.CurrentRow.Cells["Id"].Value?.ToString()!; CompleteInvoiceWithConfirmationDialog(iId); };
-            toolsPanel.Controls.Add(btnEditInv);
+            btnCompleteInv.Click += (s, e) => { if (_allInvoicesGrid.CurrentRow == null) { MessageBox.Show("Select an invoice in the table first.", "Select Invoice", MessageBoxButtons.OK, MessageBoxIcon.Information); return; } string iId = _allInvoicesGrid.CurrentRow.Cells["Id"].Value?.ToString()!; CompleteInvoiceWithConfirmationDialog(iId); };
+            toolsPanel.Controls.Add(btnCompleteInv);
 
             var btnDelInv = CreateActionButton("Delete Selected", new Point(398, 2), new Size(145, 32), Color.White);
             btnDelInv.Click += OnDeleteSelectedInvoiceClicked;

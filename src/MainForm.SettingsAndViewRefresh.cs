@@ -444,7 +444,7 @@ public sealed partial class MainForm : Form
         }
     }
 
-    private void _arOpenInvoicesDetailGrid_JumpToReceipt(int rowIndex)
+    private void JumpToReceiptsFromArDetailRow(int rowIndex)
     {
         // The bounds check rejects header clicks (-1) and stale indexes.
         if (rowIndex < 0 || rowIndex >= _arOpenInvoicesDetailGrid.Rows.Count) return;

@@ -237,19 +237,19 @@ namespace QuickLedger
                 int totalW = Math.Max(100, banner.Width);
                 // Integer division can leave a remainder. A 1003 px banner gives three 250 px
                 // sections.
-                var sectionWidths = totalW / 4;
+                var sectionWidth = totalW / 4;
 
                 using (SolidBrush sectionA = new SolidBrush(Color.FromArgb(37, 99, 235)))
                 using (SolidBrush sectionB = new SolidBrush(Color.FromArgb(13, 148, 136)))
                 using (SolidBrush sectionC = new SolidBrush(Color.FromArgb(217, 119, 6)))
                 using (SolidBrush sectionD = new SolidBrush(Color.FromArgb(225, 29, 72)))
                 {
-                    e.Graphics.FillRectangle(sectionA, 0, 0, sectionWidths, 5);
-                    e.Graphics.FillRectangle(sectionB, sectionWidths, 0, sectionWidths, 5);
-                    e.Graphics.FillRectangle(sectionC, sectionWidths * 2, 0, sectionWidths, 5);
+                    e.Graphics.FillRectangle(sectionA, 0, 0, sectionWidth, 5);
+                    e.Graphics.FillRectangle(sectionB, sectionWidth, 0, sectionWidth, 5);
+                    e.Graphics.FillRectangle(sectionC, sectionWidth * 2, 0, sectionWidth, 5);
                     // The last section absorbs the remainder so the strip reaches the right edge.
                     // At 1003 px it is 253 px wide.
-                    e.Graphics.FillRectangle(sectionD, sectionWidths * 3, 0, totalW - sectionWidths * 3, 5);
+                    e.Graphics.FillRectangle(sectionD, sectionWidth * 3, 0, totalW - sectionWidth * 3, 5);
                 }
 
                 // Subtle bottom border separation line
@@ -320,7 +320,7 @@ namespace QuickLedger
             };
 
             // Aging summary dropdown section
-            Panel staggerPanel = new Panel
+            Panel agingPanel = new Panel
             {
                 Location = new Point(992, 28),
                 Size = new Size(220, 48),
@@ -328,18 +328,18 @@ namespace QuickLedger
             };
             // The 6 px violet strip and border match the badge style so the dropdown panel reads
             // as one more badge.
-            staggerPanel.Paint += (s, e) =>
+            agingPanel.Paint += (s, e) =>
             {
                 using (SolidBrush accentBrush = new SolidBrush(Color.FromArgb(124, 58, 237)))
                 using (Pen borderPen = new Pen(Color.FromArgb(221, 214, 254), 1f))
                 {
-                    e.Graphics.FillRectangle(accentBrush, 0, 0, 6, staggerPanel.Height);
+                    e.Graphics.FillRectangle(accentBrush, 0, 0, 6, agingPanel.Height);
                     // Same inset as the badge border, so the right and bottom edges stay visible.
-                    e.Graphics.DrawRectangle(borderPen, 0, 0, staggerPanel.Width - 1, staggerPanel.Height - 1);
+                    e.Graphics.DrawRectangle(borderPen, 0, 0, agingPanel.Width - 1, agingPanel.Height - 1);
                 }
             };
 
-            Label staggerTitle = new Label
+            Label agingTitle = new Label
             {
                 Text = "SUMMARY BY AGING BUCKET:",
                 ForeColor = Color.FromArgb(91, 33, 182),
@@ -368,9 +368,9 @@ namespace QuickLedger
                 }
             };
 
-            staggerPanel.Controls.Add(staggerTitle);
-            staggerPanel.Controls.Add(_kpiAgingDropdown);
-            banner.Controls.Add(staggerPanel);
+            agingPanel.Controls.Add(agingTitle);
+            agingPanel.Controls.Add(_kpiAgingDropdown);
+            banner.Controls.Add(agingPanel);
 
             // The stock badge starts just past the aging panel (992 + 220 = 1212) and ends at x =
             // 1430, which is within the default 1580 px form width.

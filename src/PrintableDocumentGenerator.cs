@@ -496,16 +496,16 @@ public static class PrintableDocumentGenerator
                         // 0.00 and a last column of 150.00. A negative DaysPastDue lands in no
                         // bucket but still adds to the total.
                         decimal current = group.Where(i => i.DaysPastDue == 0).Sum(i => i.BalanceDue);
-                        decimal days130 = group.Where(i => i.DaysPastDue >= 1 && i.DaysPastDue <= 30).Sum(i => i.BalanceDue);
-                        decimal days3160 = group.Where(i => i.DaysPastDue >= 31 && i.DaysPastDue <= 60).Sum(i => i.BalanceDue);
-                        decimal days6190 = group.Where(i => i.DaysPastDue >= 61 && i.DaysPastDue <= 90).Sum(i => i.BalanceDue);
+                        decimal days1To30 = group.Where(i => i.DaysPastDue >= 1 && i.DaysPastDue <= 30).Sum(i => i.BalanceDue);
+                        decimal days31To60 = group.Where(i => i.DaysPastDue >= 31 && i.DaysPastDue <= 60).Sum(i => i.BalanceDue);
+                        decimal days61To90 = group.Where(i => i.DaysPastDue >= 61 && i.DaysPastDue <= 90).Sum(i => i.BalanceDue);
                         decimal totalPending = group.Sum(i => i.BalanceDue);
 
                         g.DrawString(group.Key ?? "", headerFont, darkBrush, x + 6, y + 4);
                         g.DrawString(current.ToString("C2"), regularFont, darkBrush, x + width - 380, y + 4, rightAlign);
-                        g.DrawString(days130.ToString("C2"), regularFont, darkBrush, x + width - 290, y + 4, rightAlign);
-                        g.DrawString(days3160.ToString("C2"), regularFont, darkBrush, x + width - 200, y + 4, rightAlign);
-                        g.DrawString(days6190.ToString("C2"), regularFont, darkBrush, x + width - 110, y + 4, rightAlign);
+                        g.DrawString(days1To30.ToString("C2"), regularFont, darkBrush, x + width - 290, y + 4, rightAlign);
+                        g.DrawString(days31To60.ToString("C2"), regularFont, darkBrush, x + width - 200, y + 4, rightAlign);
+                        g.DrawString(days61To90.ToString("C2"), regularFont, darkBrush, x + width - 110, y + 4, rightAlign);
                         g.DrawString(totalPending.ToString("C2"), headerFont, darkBrush, x + width - 6, y + 4, rightAlign);
 
                         y += 22;
