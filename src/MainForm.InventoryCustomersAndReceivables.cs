@@ -289,8 +289,7 @@ namespace QuickLedger
 
         private TabPage BuildPendingPaymentsReportTab()
         {
-            TabPage tab = new TabPage("Accounts Receivable") { BackColor = Color.White, Padding = new Padding(10), AutoScroll = true };
-            TabPage accountsReceivableTab = tab;
+            TabPage accountsReceivableTab = new TabPage("Accounts Receivable") { BackColor = Color.White, Padding = new Padding(10), AutoScroll = true };
 
             // Report Toolbar Panel
             Panel reportToolbar = new Panel { Dock = DockStyle.Top, Height = 56, BackColor = Color.White, BorderStyle = BorderStyle.FixedSingle, Padding = new Padding(10) };

@@ -304,8 +304,7 @@ namespace QuickLedger
             // message is shown.
             if (_posSearchableItemCombo.SelectedItem is not ComboItem ci)
             {
-                var typed = _posSearchableItemCombo.Text;
-                var matches = _db.SearchInventoryIndexed(typed, 1, true);
+                var matches = _db.SearchInventoryIndexed(_posSearchableItemCombo.Text, 1, true);
                 if (matches.Count == 0)
                 {
                     return;

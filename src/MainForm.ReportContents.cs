@@ -332,7 +332,7 @@ public sealed partial class MainForm : Form
 
                 _repGrid.Rows.Add(
                     cust.Name,
-                    cust.PaymentTermsDays == 0 ? "Due on Receipt" : "Net " + cust.PaymentTermsDays.ToString(),
+                    cust.PaymentTermsDays == 0 ? "Due on Receipt" : "Net " + cust.PaymentTermsDays,
                     cust.TaxExempt ? "Tax Exempt" : "Taxable",
                     cust.CreditLimit.ToString("C2"),
                     custOpenBal.ToString("C2"),

@@ -225,8 +225,8 @@ public sealed partial class MainForm : Form
         // Minimum and Maximum.
         _invTaxRateNum.Value = s.DefaultTaxRatePercent;
         _invShippingNum.Value = s.DefaultShippingAmount;
-        // Mode 0 selects index 0, and any other mode value selects index 1.
-        _invDiscountModeCombo.SelectedIndex = (int)s.DefaultDiscountMode == 0 ? 0 : 1;
+        // Percentage selects index 0, and any other mode value selects index 1.
+        _invDiscountModeCombo.SelectedIndex = s.DefaultDiscountMode == DiscountMode.Percentage ? 0 : 1;
 
         // Totals are recomputed because the rate, the shipping amount or the visible sections may
         // have changed.

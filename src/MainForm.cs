@@ -104,7 +104,6 @@ namespace QuickLedger
         private NumericUpDown _itemStockNum;
         private NumericUpDown _itemReorderNum;
         private CheckBox _itemTaxableCheck;
-        private Button _saveItemBtn;
 
         // Customers Tab Controls
         private TextBox _custSearchBox;
@@ -120,7 +119,6 @@ namespace QuickLedger
         private NumericUpDown _custTermsNum;
         private NumericUpDown _custCreditLimitNum;
         private CheckBox _custTaxExemptCheck;
-        private Button _saveCustBtn;
 
         // A/R Open Invoice Reporting Workspace Controls
         private ComboBox _arCustomerFilterCombo;

@@ -679,11 +679,10 @@ public static class PrintableDocumentGenerator
                 // MarginBounds is the page minus its margins, in the Graphics' default units of
                 // hundredths of an inch. With 1-inch margins on Letter paper it is 650 wide and
                 // 900 high.
-                bool hasMore = onPrintPage(e.Graphics, e.MarginBounds);
                 // Returning true makes the framework call PrintPage again with the same closures,
                 // so each callback continues from the index where it stopped instead of starting
                 // over.
-                e.HasMorePages = hasMore;
+                e.HasMorePages = onPrintPage(e.Graphics, e.MarginBounds);
             };
 
             using (PrintDialog printDialog = new PrintDialog

@@ -1,3 +1,4 @@
+using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text;
 
@@ -108,20 +109,20 @@ public sealed class QuickLedgerIndexedDb
     private byte[] EncodeBlock(byte[] rawPayload)
     {
         using var compressedStream = new MemoryStream();
-        using (var deflateStream = new System.IO.Compression.DeflateStream(compressedStream, System.IO.Compression.CompressionLevel.Fastest, leaveOpen: true))
+        using (var deflateStream = new DeflateStream(compressedStream, CompressionLevel.Fastest, leaveOpen: true))
         {
             deflateStream.Write(rawPayload, 0, rawPayload.Length);
         }
         byte[] compressedBytes = compressedStream.ToArray();
 
-        using var aes = System.Security.Cryptography.Aes.Create();
+        using var aes = Aes.Create();
         aes.Key = _aesKey;
         aes.IV = _aesIv;
-        aes.Mode = System.Security.Cryptography.CipherMode.CBC;
-        aes.Padding = System.Security.Cryptography.PaddingMode.PKCS7;
+        aes.Mode = CipherMode.CBC;
+        aes.Padding = PaddingMode.PKCS7;
 
         using var encryptedStream = new MemoryStream();
-        using (var cryptoStream = new System.Security.Cryptography.CryptoStream(encryptedStream, aes.CreateEncryptor(), System.Security.Cryptography.CryptoStreamMode.Write))
+        using (var cryptoStream = new CryptoStream(encryptedStream, aes.CreateEncryptor(), CryptoStreamMode.Write))
         {
             cryptoStream.Write(compressedBytes, 0, compressedBytes.Length);
             cryptoStream.FlushFinalBlock();
@@ -131,15 +132,15 @@ public sealed class QuickLedgerIndexedDb
 
     private byte[] DecodeBlock(byte[] encodedPayload)
     {
-        using var aes = System.Security.Cryptography.Aes.Create();
+        using var aes = Aes.Create();
         aes.Key = _aesKey;
         aes.IV = _aesIv;
-        aes.Mode = System.Security.Cryptography.CipherMode.CBC;
-        aes.Padding = System.Security.Cryptography.PaddingMode.PKCS7;
+        aes.Mode = CipherMode.CBC;
+        aes.Padding = PaddingMode.PKCS7;
 
         byte[] decryptedBytes;
         using (var encryptedStream = new MemoryStream(encodedPayload))
-        using (var cryptoStream = new System.Security.Cryptography.CryptoStream(encryptedStream, aes.CreateDecryptor(), System.Security.Cryptography.CryptoStreamMode.Read))
+        using (var cryptoStream = new CryptoStream(encryptedStream, aes.CreateDecryptor(), CryptoStreamMode.Read))
         using (var decryptedStream = new MemoryStream())
         {
             cryptoStream.CopyTo(decryptedStream);
@@ -147,7 +148,7 @@ public sealed class QuickLedgerIndexedDb
         }
 
         using var compressedStream = new MemoryStream(decryptedBytes);
-        using var deflateStream = new System.IO.Compression.DeflateStream(compressedStream, System.IO.Compression.CompressionMode.Decompress);
+        using var deflateStream = new DeflateStream(compressedStream, CompressionMode.Decompress);
         using var rawStream = new MemoryStream();
         deflateStream.CopyTo(rawStream);
         return rawStream.ToArray();
@@ -216,8 +217,8 @@ public sealed class QuickLedgerIndexedDb
             {
                 try
                 {
-                    byte[] magic = br.ReadBytes(4);
-                    if (magic.Length < 4 || !magic.SequenceEqual(WalMagic)) break;
+                    byte[] magic = br.ReadBytes(WalMagic.Length);
+                    if (magic.Length < WalMagic.Length || !magic.SequenceEqual(WalMagic)) break;
 
                     WalRecordType type = (WalRecordType)br.ReadByte();
                     int blockLength = br.ReadInt32();
@@ -246,8 +247,7 @@ public sealed class QuickLedgerIndexedDb
                             IndexReceipt(Receipt.ReadFrom(rbr));
                             break;
                         case WalRecordType.CustomerDelete:
-                            string customerIdToDelete = rbr.ReadString();
-                            RemoveCustomerFromIndex(customerIdToDelete);
+                            RemoveCustomerFromIndex(rbr.ReadString());
                             break;
                         case WalRecordType.InventoryDelete:
                             RemoveInventoryItemFromIndex(rbr.ReadString());
