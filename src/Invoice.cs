@@ -35,7 +35,6 @@ namespace QuickLedger
         public string Notes { get; set; } = "";
         public bool InventoryDeducted { get; set; } = false;
 
-        // --- BUSINESS METRICS LOGIC ---
         public decimal BalanceDue => Status == InvoiceStatus.Void || Status == InvoiceStatus.Draft ? 0 : Math.Max(0, TotalAmount - AmountPaid);
 
         /// <summary>

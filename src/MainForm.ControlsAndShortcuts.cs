@@ -6,7 +6,6 @@ namespace QuickLedger
 {
     public sealed partial class MainForm : Form
     {
-        // --- PROFESSIONAL UI FACTORY: Modern Colored Enterprise Buttons ---
         private static Button CreateActionButton(string text, Point location, Size size, Color requestedColor)
         {
             // The style set is picked from the caption's first word, ignoring case, so renaming a
@@ -92,7 +91,6 @@ namespace QuickLedger
             return btn;
         }
 
-        // --- PROFESSIONAL UI FACTORY: Right-Click Context Selection Link ---
         private static void AttachRightClickContextMenu(DataGridView grid, ContextMenuStrip menu)
         {
             grid.ContextMenuStrip = menu;
@@ -120,7 +118,6 @@ namespace QuickLedger
             };
         }
 
-        // --- PROFESSIONAL UI FACTORY: Sleek Enterprise flat Data Grid layout ---
         private static DataGridView CreateStandardGrid(Point location, Size size)
         {
             // Rows can't be edited, added or deleted in the grid, and only one whole row can be
@@ -161,7 +158,6 @@ namespace QuickLedger
             };
         }
 
-        // --- UTILS: NumericUpDown bounds-clamping setter ---
         private static void SetNumericValueSafe(NumericUpDown ctrl, decimal val)
         {
             // Setting NumericUpDown.Value outside Minimum..Maximum throws
@@ -173,7 +169,6 @@ namespace QuickLedger
             else { ctrl.Value = val; }
         }
 
-        // --- KEYBOARD SHORTCUTS AND CLOSING HANDLERS ---
         protected override void OnKeyDown(KeyEventArgs e)
         {
             // The shortcuts pick their action by tab position, so reordering tabs changes what

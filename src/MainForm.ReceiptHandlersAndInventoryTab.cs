@@ -464,10 +464,10 @@ namespace QuickLedger
             AddFieldLabel(formGroup, "Measure Type:", 16, 72);
             _itemMeasureCatCombo = new ComboBox { Location = new Point(112, 68), Width = 145, DropDownStyle = ComboBoxStyle.DropDownList };
             // The list order must match the UomCategory enum order, because the selected index is
-            // cast directly to it at 430 and 540.
+            // cast directly to it in the handler below and when the item is saved.
             _itemMeasureCatCombo.Items.AddRange(["Quantity (Count)", "Weight (Mass)", "Volume (Liquid)", "Length (Linear)"]);
             // Set before the handler below is attached, so the handler does not run for it. The
-            // base-unit list is filled by hand at 445 instead.
+            // base-unit list is filled by hand below instead.
             _itemMeasureCatCombo.SelectedIndex = 0;
             _itemMeasureCatCombo.SelectedIndexChanged += (s, e) =>
             {

@@ -59,7 +59,7 @@ public sealed partial class MainForm : Form
             .ToList();
 
         // The branch order must match the combo's item order. Any index past 4, including -1 with
-        // nothing selected, falls through to the A/R report.
+        // nothing selected, falls through to the credit limit report.
         int reportIndex = _repTypeCombo.SelectedIndex;
 
         if (reportIndex == 0) // Sales by Customer
@@ -248,7 +248,7 @@ public sealed partial class MainForm : Form
 
             _repSummaryLabel.Text = $"REPORT SUMMARY   •   Inventory Asset Value (Cost): {totalAsset:C2}   |   Retail Value: {totalRetail:C2}   |   Items At/Below Reorder: {lowCount}";
         }
-        else if (reportIndex == 4) // VAT / Tax Summary
+        else if (reportIndex == 4) // Sales Tax, Discounts & Shipping
         {
             _repGrid.Columns.Add("InvNum", "Document #");
             _repGrid.Columns.Add("Date", "Date");
@@ -307,7 +307,7 @@ public sealed partial class MainForm : Form
 
             _repSummaryLabel.Text = $"REPORT SUMMARY ({custName})   •   Subtotal: {sumSub:C2}   |   Discounts: {sumDisc:C2}   |   {_db.Settings.TaxLabel}: {sumTax:C2}   |   Shipping: {sumShip:C2}   |   Grand Total: {sumTotal:C2}";
         }
-        else // A/R Aging
+        else // Credit Limit & Balance Utilization
         {
             _repGrid.Columns.Add("Name", "Customer");
             _repGrid.Columns.Add("Terms", "Payment Terms");
