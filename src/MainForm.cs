@@ -69,12 +69,12 @@ namespace QuickLedger
         private TextBox _recRefText;
         private TextBox _recNotesText;
 
-        // Mode 1: Pay Against Open Invoices
+        // Mode A: Pay Against Open Invoices
         private Panel _recInvoicePayPanel;
         private DataGridView _recOpenInvoicesGrid;
         private NumericUpDown _recLumpSumNum;
 
-        // Mode 2: Direct Point of Sale Cash Sale Components
+        // Mode B: Direct Point of Sale Cash Sale Components
         private Panel _recPosSalePanel;
         private ComboBox _posSearchableItemCombo;
         private NumericUpDown _posQtyNum;
