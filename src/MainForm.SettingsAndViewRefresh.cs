@@ -156,7 +156,15 @@ public sealed partial class MainForm : Form
             using var ofd = new OpenFileDialog { Filter = "QuickLedger Encrypted Backup (*.qldb)|*.qldb" };
             if (ofd.ShowDialog() == DialogResult.OK)
             {
-                _db.RestoreDatabaseFrom(ofd.FileName);
+                try
+                {
+                    _db.RestoreDatabaseFrom(ofd.FileName);
+                }
+                catch (InvalidDataException ex)
+                {
+                    MessageBox.Show(ex.Message, "Restore Failed", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    return;
+                }
                 // Every grid, combo and KPI is reloaded after a restore so that none keeps showing
                 // the data that was just replaced.
                 RefreshAllViews();
